@@ -217,9 +217,9 @@ namespace EmissiveFX
                     MergeTargets();
                 }
 
-                // Disabling stops writes but leaves the last written colour on each renderer;
-                // ClearOverrides is what restores base colours.
-                if (!Plugin.CfgEnabled.Value || _targets.Count == 0) return;
+                // Disabling stops writes and gives every tracked renderer its base colour back.
+                if (!Plugin.CfgEnabled.Value) { ClearOverrides(); return; }
+                if (_targets.Count == 0) return;
 
                 ComputeFrame();
                 bool visibleOnly = Plugin.CfgVisibleOnly.Value;
