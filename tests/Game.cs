@@ -30,6 +30,13 @@ namespace EmissiveFX.Tests
         public string Cfg => File.ReadAllText(CfgPath);
         public string Log => _out.ToString();
 
+        // A setting's value as the .cfg on disk has it.
+        public string Setting(string section, string key)
+        {
+            string block = Cfg.Split("[" + section + "]")[1].Split("\n[")[0];
+            return block.Split('\n').Select(l => l.Trim()).Single(l => l.StartsWith(key + " = ")).Substring(key.Length + 3);
+        }
+
         // Runs the commands and gives back what they printed.
         public string Run(params string[] commands)
         {
