@@ -41,7 +41,6 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
     public class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class
     {
         public Il2CppReferenceArray(T[] items) : base(items) { }
-        public Il2CppReferenceArray(long size) : base(new T[size]) { }
     }
 
     public class Il2CppStringArray : Il2CppArrayBase<string>
@@ -131,7 +130,6 @@ namespace Il2CppSystem
     {
         public Type(System.Type managed) { Managed = managed; }
         public System.Type Managed { get; }
-        public override string ToString() => Managed.FullName;
     }
 
     public class Action<T>
@@ -151,7 +149,5 @@ namespace Il2CppSystem.Collections.Generic
         public int Count => _items.Count;
         public T this[int index] { get => _items[index]; set => _items[index] = value; }
         public void Add(T item) { _items.Add(item); }
-        public bool Remove(T item) => _items.Remove(item);
-        public void Clear() { _items.Clear(); }
     }
 }

@@ -30,7 +30,7 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public override bool Equals(object other) => other is Object o ? this == o : (other == null && _destroyed);
+        public override bool Equals(object other) => other is Object o && this == o;
         public override int GetHashCode() => Pointer.GetHashCode();
         public override string ToString() => name;
 
@@ -123,7 +123,6 @@ namespace UnityEngine
         private GameObject(string name, bool active) { this.name = name; _active = active; Live.Add(this); }
 
         public Transform transform => (Transform)Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { _active = value; }
@@ -345,7 +344,6 @@ namespace UnityEngine
         private Dictionary<string, Color> _block = new Dictionary<string, Color>();
         private Material _own;
 
-        public bool enabled { get; set; } = true;
         public bool isVisible { get; set; } = true;
         public Material sharedMaterial { get; set; }
         // The renderer's own copy of its material, made on first use, as Unity does.
@@ -389,10 +387,7 @@ namespace UnityEngine
             GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<Camera>().FirstOrDefault(c => c.enabled);
     }
 
-    public class Collider : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
+    public class Collider : Component { }
 
     // An axis-aligned box: its transform's position and size (no rotation or scale).
     public class BoxCollider : Collider
@@ -412,7 +407,6 @@ namespace UnityEngine
     {
         public Vector3 point { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; set; }
     }
 
     public static class Physics
@@ -424,7 +418,6 @@ namespace UnityEngine
             bool hit = false;
             foreach (BoxCollider box in GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<BoxCollider>())
             {
-                if (!box.enabled) continue;
                 Vector3 c = box.transform.position, h = box.size * 0.5f;
                 if (!Slab(origin.x, d.x, c.x - h.x, c.x + h.x, out float n0, out float f0)) continue;
                 if (!Slab(origin.y, d.y, c.y - h.y, c.y + h.y, out float n1, out float f1)) continue;
@@ -434,7 +427,7 @@ namespace UnityEngine
                 float dist = Math.Max(near, 0f);
                 if (dist > maxDistance || (hit && dist >= hitInfo.distance)) continue;
                 hit = true;
-                hitInfo = new RaycastHit { point = origin + d * dist, distance = dist, collider = box };
+                hitInfo = new RaycastHit { point = origin + d * dist, distance = dist };
             }
             return hit;
         }
