@@ -7,6 +7,7 @@ namespace EmissiveFX.Tests
     {
         private const string On = "[Trajectory]\nEnabled = true\n";
         private const string FromMuzzle = "trail 0.300,1.400,1.100 -> 0.300,1.400,29.500 ";
+        private const string FromCamera = "trail 0.000,1.600,0.000 -> 0.000,1.600,29.500 ";
 
         [Fact]
         public void AShotDrawsALineFromTheMuzzleToTheWall()
@@ -35,7 +36,7 @@ namespace EmissiveFX.Tests
             Assert.Empty(game.Show("trail"));
             game.Run("key F8");
             Assert.Contains("[trajectory] TEST KEY F8 -> trail spawned", game.Log);
-            Assert.StartsWith("trail 0.000,1.600,0.000 -> 0.000,1.600,29.500 ", Assert.Single(game.Show("trail")));
+            Assert.StartsWith(FromCamera, Assert.Single(game.Show("trail")));
         }
 
         [Fact]
@@ -91,7 +92,7 @@ namespace EmissiveFX.Tests
             Assert.Empty(game.Show("trail"));
             game.Run("wait 0.6");
             Assert.Contains("[trajectory] selftest firing", game.Log);
-            Assert.StartsWith("trail 0.000,1.600,0.000 -> 0.000,1.600,29.500 ", Assert.Single(game.Show("trail")));
+            Assert.StartsWith(FromCamera, Assert.Single(game.Show("trail")));
         }
 
         [Fact]
