@@ -90,6 +90,7 @@ namespace EmissiveFX.Tests
             show = game.Run("show");
             Assert.Contains("window 弹轨颜色 hidden", show);
             Assert.Contains("row 弹轨颜色 > | 青  #40FFE0", show);
+            Assert.Contains("row 弹轨颜色代码 | #40FFE0", show);
             game.Run("key LeftArrow");
             Assert.Equal("1430", game.Setting("Trajectory", "ColorPanelX"));
 

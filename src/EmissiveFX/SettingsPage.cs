@@ -1211,6 +1211,7 @@ namespace EmissiveFX
                             // The dropdown row's value text is refreshed right after the pick, so
                             // the main page shows the new colour while the panel closes.
                             SetDropdownValueText();
+                            UpdateHexDisplay();
                             Plugin.Log.LogInfo("[l3] picked -> " + hexes[idx]);
                         }
                         catch (Exception e) { Plugin.Log.LogError("[l3] pick: " + e.Message); }
