@@ -94,21 +94,22 @@ namespace UnityEngine
         }
 
         public static Il2CppReferenceArray<Object> FindObjectsOfType(Il2CppSystem.Type type) =>
-            new Il2CppReferenceArray<Object>(GameObject.Live.Where(g => g.activeInHierarchy)
-                .SelectMany(g => g.Components).Where(c => type.Managed.IsInstanceOfType(c)).ToArray<Object>());
+            new Il2CppReferenceArray<Object>(GameObject.LiveComponents(false).Where(c => type.Managed.IsInstanceOfType(c)).ToArray<Object>());
     }
 
     public static class Resources
     {
         public static Il2CppReferenceArray<Object> FindObjectsOfTypeAll(Il2CppSystem.Type type) =>
-            new Il2CppReferenceArray<Object>(GameObject.Live.SelectMany(g => g.Components)
-                .Where(c => type.Managed.IsInstanceOfType(c)).ToArray<Object>());
+            new Il2CppReferenceArray<Object>(GameObject.LiveComponents(true).Where(c => type.Managed.IsInstanceOfType(c)).ToArray<Object>());
     }
 
     public sealed class GameObject : Object
     {
         internal static readonly List<GameObject> Live = new List<GameObject>();
         internal readonly List<Component> Components = new List<Component>();
+        // The components of every object not destroyed; of active objects only, unless told otherwise.
+        internal static IEnumerable<Component> LiveComponents(bool includeInactive) =>
+            Live.Where(g => includeInactive || g.activeInHierarchy).SelectMany(g => g.Components);
         private bool _active = true;
 
         public GameObject() : this("New Game Object") { }
@@ -384,7 +385,7 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public static Camera main =>
-            GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<Camera>().FirstOrDefault(c => c.enabled);
+            GameObject.LiveComponents(false).OfType<Camera>().FirstOrDefault(c => c.enabled);
     }
 
     public class Collider : Component { }
@@ -416,7 +417,7 @@ namespace UnityEngine
             hitInfo = default;
             Vector3 d = direction.normalized;
             bool hit = false;
-            foreach (BoxCollider box in GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<BoxCollider>())
+            foreach (BoxCollider box in GameObject.LiveComponents(false).OfType<BoxCollider>())
             {
                 Vector3 c = box.transform.position, h = box.size * 0.5f;
                 if (!Slab(origin.x, d.x, c.x - h.x, c.x + h.x, out float n0, out float f0)) continue;
@@ -490,7 +491,7 @@ namespace UnityEngine
             foreach (KeyCode k in keysDown) Input.Down.Add(k);
             foreach (string method in new[] { "Update", "LateUpdate" })
             {
-                var behaviours = GameObject.Live.Where(g => g.activeInHierarchy).SelectMany(g => g.Components).OfType<MonoBehaviour>().ToList();
+                var behaviours = GameObject.LiveComponents(false).OfType<MonoBehaviour>().ToList();
                 foreach (MonoBehaviour b in behaviours)
                     if (b != null && b.enabled && b.gameObject.activeInHierarchy) Call(b, method);
             }
