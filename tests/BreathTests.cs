@@ -141,6 +141,19 @@ namespace EmissiveFX.Tests
             Game.Near(new[] { 1f, 0.3f, 0f, 1f }, game.Gear("Shotgun/Body"));
         }
 
+        [Fact]
+        public void ExclusionsChangedInPlayTakeEffectOnTheNextScan()
+        {
+            using var game = new Game();
+            game.Run("wait 0.5", "menu", "click 效果");
+            Game.Near(Scaled(RifleBase, Max), game.Gear("Rifle/Barrel"));
+            Plugin.CfgExcludeNames.Value = "barrel";
+            game.Run("click 手动确认扫描", "wait 0.5");
+            Game.Near(RifleBase, game.Gear("Rifle/Barrel"));
+            Game.Near(new[] { 1f, 0.3f, 0f, 1f }, game.Gear("Shotgun/Barrel"));
+            Game.Near(Scaled(RifleBase, Max), game.Gear("Rifle/Body"));
+        }
+
         [Theory]
         [InlineData("ShaderFilter = Nothing", "Rifle/Stock", false)]
         [InlineData("RequireEmissiveMap = false", "Rifle/Sight", true)]

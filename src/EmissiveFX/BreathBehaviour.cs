@@ -954,15 +954,15 @@ namespace EmissiveFX
                 hasKey = true;
             }
             catch { }
-            Target known;
+            Target known = null;
             // Renderers are cached by pointer so repeated scans reuse the same Target and keep its
-            // phase and base colour.
+            // phase and base colour; a cached one still passes the checks below, as the settings
+            // may have changed.
             if (hasKey && _known.TryGetValue(key, out known))
             {
                 // A cached entry whose renderer is gone is discarded and the renderer is checked
                 // again.
-                if (known != null && known.rend != null) return known;
-                _known.Remove(key);
+                if (known == null || known.rend == null) { _known.Remove(key); known = null; }
             }
             RefreshExclusions();
             Material mat = null;
@@ -994,6 +994,7 @@ namespace EmissiveFX
                 NoteExcluded(r, mat);
                 return null;
             }
+            if (known != null) return known;
             if (classifySlot)
             {
                 try { slot = Classify(r); } catch { }
@@ -1022,6 +1023,10 @@ namespace EmissiveFX
         private void Scan()
         {
             // The scene list is rebuilt from scratch; held targets survive and are merged back in.
+            // Base colours go back first and the held set is rebuilt on the next gear refresh, so a
+            // renderer the settings now reject stops glowing.
+            ClearOverrides();
+            _cachedItemPtr = 0;
             _scanCache.Clear();
             _owners = 0;
             int seen = 0;
