@@ -391,14 +391,14 @@ namespace EmissiveFX
             {
                 var hx = TrajColorHexes();
                 // A null config value is treated as an empty string, which matches no preset and
-                // so yields index 0.
+                // so yields -1.
                 string cur = (TrajectoryCfg.ColorHex.Value ?? "").Trim().ToUpperInvariant();
-                // When the stored colour matches no preset, for example a typed custom hex, index
-                // 0 is returned. The first preset is then marked as current.
+                // When the stored colour matches no preset, for example a typed custom hex, -1 is
+                // returned, so no preset is marked as current.
                 for (int i = 0; i < hx.Length; i++) if (hx[i].ToUpperInvariant() == cur) return i;
             }
             catch { }
-            return 0;
+            return -1;
         }
 
         private static void AddColorDropdown(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window,
@@ -428,9 +428,8 @@ namespace EmissiveFX
                             var names = TrajColorNames();        // 中文名（不带色号）
                             var hexes = TrajColorHexes();        // 对应的颜色代码
                             dd.SetStrings(new Il2CppStringArray(names));
-                            // The start index is cast to uint. It is always 0 or more because
-                            // TrajColorIndex never returns a negative value.
-                            dd.SetStartValue((uint)TrajColorIndex());
+                            // The start index is cast to uint, so a custom colour (-1) starts at 0.
+                            dd.SetStartValue((uint)Math.Max(0, TrajColorIndex()));
                             dd.OnSelectionChanged = (Il2CppSystem.Action<int>)(new Action<int>((idx) =>
                             {
                                 // The bounds check ignores selection indices outside the hex list.
@@ -1266,7 +1265,7 @@ namespace EmissiveFX
                     var tmp = _colorSubRowTmps[i];
                     if (tmp == null) continue;
                     // Only the row whose index matches TrajColorIndex gets the current marker.
-                    // With a custom colour that is row 0.
+                    // With a custom colour no row does.
                     tmp.text = names[i] + "   " + hexes[i] + (i == cur ? "  （当前）" : "");
                     // Each row is tinted 75% of the way towards its own colour. For example pure
                     // red (1,0,0) becomes (1,0.25,0.25), which keeps the text readable on the
@@ -1576,6 +1575,7 @@ namespace EmissiveFX
                     var hex = "#" + _hexBuffer.ToUpperInvariant();
                     TrajectoryCfg.ColorHex.Value = hex;
                     ColorInputLastAccepted = hex;
+                    SetDropdownValueText();
                     Plugin.Log.LogInfo("[hex] committed -> " + hex);
                 }
             }
@@ -1749,12 +1749,13 @@ namespace EmissiveFX
                 var hexes = TrajectoryBehaviour.PresetHexes;
                 int idx = TrajColorIndex();
                 // The index is bounds-checked against both arrays, so an empty preset list leaves
-                // the text unchanged.
+                // the text unchanged; a custom colour shows its code alone.
                 if (idx >= 0 && idx < names.Length && idx < hexes.Length)
                 {
                     val.text = names[idx] + "  " + hexes[idx];
                     val.color = new Color(0.95f, 0.95f, 0.95f, 1f);
                 }
+                else if (idx < 0) val.text = CurrentHex();
             }
             catch { }
         }

@@ -117,7 +117,9 @@ namespace EmissiveFX
                     try { cursorVisible = Cursor.visible; } catch { }
                     if (cursorVisible) return;               // 菜单中暂缓轮询
                 }
-                if (now >= _nextFindInv)
+                // A cached inventory that has been destroyed (scene change, respawn) is looked up
+                // again at once rather than after the 60 s interval.
+                if (now >= _nextFindInv || ((object)_invLocal != null && _invLocal == null))
                 {
                     PlayerInventoryLocal found = FindLocalInventory();
                     if (found != null) 
@@ -566,7 +568,7 @@ namespace EmissiveFX
                     Vector3 f = d.fireAtPos;
                     // This uses the same packing as ReadSignalRayData: 1/64 resolution at bit
                     // offsets 0, 18 and 36.
-                    long h = (long)(f.x * 64f) ^ ((long)(f.y * 64f) << 18) ^ ((long)(f.z * 64f) << 36);
+                    long h = ((long)(f.x * 64f) ^ ((long)(f.y * 64f) << 18) ^ ((long)(f.z * 64f) << 36)) & long.MaxValue;
                     if (_signalMethod == 0) { _signalMethod = 2; LogMethodOnce("Weapon.s_weaponRayData.fireAtPos"); }
                     return h;
                 }
@@ -605,9 +607,9 @@ namespace EmissiveFX
                 if (d == null) return -1;
                 Vector3 f = d.fireAtPos;
                 // Coordinates are scaled by 64, giving 1/64-unit resolution, and packed at bit
-                // offsets 0, 18 and 36. For example, (1,2,3) gives 64 ^ (128<<18) ^ (192<<36). A
-                // negative result is treated by the caller like an unreadable signal.
-                return (long)(f.x * 64f) ^ ((long)(f.y * 64f) << 18) ^ ((long)(f.z * 64f) << 36);
+                // offsets 0, 18 and 36. For example, (1,2,3) gives 64 ^ (128<<18) ^ (192<<36). The
+                // sign bit is cleared, so a negative coordinate is not taken for an unreadable signal.
+                return ((long)(f.x * 64f) ^ ((long)(f.y * 64f) << 18) ^ ((long)(f.z * 64f) << 36)) & long.MaxValue;
             }
             catch { return -1; }
         }
@@ -738,9 +740,10 @@ namespace EmissiveFX
             Material mat = GetSharedMaterial();
             if (mat != null) { try { lr.sharedMaterial = mat; } catch { } }
             try { lr.startColor = col; lr.endColor = col; } catch { }
-            // This tints the shared material, which every live trail uses. Each trail's own colour
-            // and fade go through startColor and endColor.
-            try { if (mat != null) mat.color = col; } catch { }
+            // The shared material, which every live trail uses, keeps a white tint, so it neither
+            // darkens this colour nor re-tints older trails. Each trail's own colour and fade go
+            // through startColor and endColor.
+            try { if (mat != null) mat.color = Color.white; } catch { }
 
             try
             {
