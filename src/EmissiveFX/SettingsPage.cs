@@ -1748,8 +1748,8 @@ namespace EmissiveFX
                 var names = TrajectoryBehaviour.PresetNames;
                 var hexes = TrajectoryBehaviour.PresetHexes;
                 int idx = TrajColorIndex();
-                // The index is bounds-checked against both arrays, so an empty preset list leaves
-                // the text unchanged; a custom colour shows its code alone.
+                // The index is bounds-checked against both arrays; a colour that matches no preset
+                // (-1) shows its code alone.
                 if (idx >= 0 && idx < names.Length && idx < hexes.Length)
                 {
                     val.text = names[idx] + "  " + hexes[idx];
