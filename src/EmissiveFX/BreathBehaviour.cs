@@ -166,9 +166,9 @@ namespace EmissiveFX
                 // (streamed maps can bring renderers in late).
                 bool needPeriodic = Time.time - _lastScanTime > 300f;
                 bool confirmedGear = Plugin.CfgScanMode.Value != null &&
-                                     Plugin.CfgScanMode.Value.Equals("Confirmed", StringComparison.OrdinalIgnoreCase);
+                                     Plugin.CfgScanMode.Value.Equals(Plugin.ScanConfirmed, StringComparison.OrdinalIgnoreCase);
                 bool modeOff = Plugin.CfgScanMode.Value != null &&
-                               Plugin.CfgScanMode.Value.Equals("Off", StringComparison.OrdinalIgnoreCase);
+                               Plugin.CfgScanMode.Value.Equals(Plugin.ScanOff, StringComparison.OrdinalIgnoreCase);
                 if (modeOff)
                 {
                     if (string.IsNullOrEmpty(Plugin.FrozenMode))
@@ -263,7 +263,7 @@ namespace EmissiveFX
                     // Hue mode replaces each target's own colour with one shared colour; every
                     // other frame-level mode keeps t.baseColor.
                     Color baseHue = _frameUseFixed ? _frameFixed : t.baseColor;
-                    if (mode.Equals("Twinkle", StringComparison.OrdinalIgnoreCase))
+                    if (mode.Equals(Plugin.ModeTwinkle, StringComparison.OrdinalIgnoreCase))
                     {
                         // Per-target phase offset spreads targets over the cycle; e.g. period 2,
                         // now 3, phase 0.25 gives p = 0.75.
@@ -272,7 +272,7 @@ namespace EmissiveFX
                         s = Mathf.Pow(s, Mathf.Max(0.05f, Plugin.CfgCurve.Value));
                         gain = Mathf.Lerp(mn, mx, s);
                     }
-                    else if (mode.Equals("Sparks", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeSparks, StringComparison.OrdinalIgnoreCase))
                     {
                         t.sparkTimer -= Time.deltaTime;
                         if (t.sparkTimer <= 0f)
@@ -287,7 +287,7 @@ namespace EmissiveFX
                         t.spark *= Mathf.Exp(-Time.deltaTime * 9f);
                         gain = Mathf.Lerp(mn, mx, Mathf.Clamp01(t.spark));
                     }
-                    else if (mode.Equals("Sweep", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeSweep, StringComparison.OrdinalIgnoreCase))
                     {
                         if (!t.alongDone) { t.along = 0.5f; t.alongDone = true; }
                         // Distance on a ring of length 1, so a target near 0 and one near 1 are
@@ -299,7 +299,7 @@ namespace EmissiveFX
                         float lit = Mathf.Clamp01(1f - dist / 0.16f);
                         gain = Mathf.Lerp(mn, mx, lit * lit);
                     }
-                    else if (mode.Equals("LowHealth", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeLowHealth, StringComparison.OrdinalIgnoreCase))
                     {
                         // _healthStage is clamped to 0..4 in SampleHealth, matching the five
                         // entries of HealthHz and HealthPeak.
@@ -311,7 +311,7 @@ namespace EmissiveFX
                         float beat = Thump(0.26f, cycle);
                         gain = Mathf.Lerp(mn, mx * peak, Mathf.Clamp01(beat));
                     }
-                    else if (mode.Equals("Chase", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeChase, StringComparison.OrdinalIgnoreCase))
                     {
                         if (!t.alongDone) { t.along = t.phase; t.alongDone = true; }
                         // Eight segments along the weapon; the runner visits each in turn, a full
@@ -322,7 +322,7 @@ namespace EmissiveFX
                         float lit = Mathf.FloorToInt(t.along * 8f * 0.999f) == runner ? 1f : 0.35f;
                         gain = Mathf.Lerp(mn + 0.2f, mx * 1.15f, lit);
                     }
-                    else if (mode.Equals("Gradient", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeGradient, StringComparison.OrdinalIgnoreCase))
                     {
                         if (!t.alongDone) { t.along = t.phase; t.alongDone = true; }
                         float ebb = 0.5f + 0.5f * Mathf.Sin(now * 0.35f);
@@ -331,7 +331,7 @@ namespace EmissiveFX
                         float pos = Mathf.Lerp(t.along, 1f - t.along, ebb);
                         gain = Mathf.Lerp(mn + 0.3f, mx * 1.12f, pos * pos);
                     }
-                    else if (mode.Equals("Rainbow", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeRainbow, StringComparison.OrdinalIgnoreCase))
                     {
                         if (!t.alongDone) { t.along = t.phase; t.alongDone = true; }
                         baseHue = Color.HSVToRGB(Mathf.Repeat(t.along * 0.8f + now * 0.14f, 1f), 1f, 1f);
@@ -339,13 +339,13 @@ namespace EmissiveFX
                         // every ~7 s (1/0.14).
                         gain = Mathf.Lerp(mn + 0.45f, mx * 1.15f, 0.45f + 0.25f * Mathf.Sin(now * 1.1f) + 0.3f * t.along);
                     }
-                    else if (mode.Equals("Heat", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeHeat, StringComparison.OrdinalIgnoreCase))
                     {
                         float wave = 0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * ((now % period) / period));
                         baseHue = Color.Lerp(t.baseColor, new Color(1f, 0.72f, 0.32f), wave * 0.85f);
                         gain = Mathf.Lerp(mn, mx * 1.15f, wave);
                     }
-                    else if (mode.Equals("ColdFire", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeCold, StringComparison.OrdinalIgnoreCase))
                     {
                         float wave = 0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * ((now % period) / period));
                         // ColdFire shifts the hue a fixed 85 % toward cyan; only the brightness
@@ -353,19 +353,19 @@ namespace EmissiveFX
                         baseHue = Color.Lerp(t.baseColor, new Color(0.34f, 0.84f, 1f), 0.85f);
                         gain = Mathf.Lerp(mn, mx * 1.02f, wave);
                     }
-                    else if (mode.Equals("Ember", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeEmber, StringComparison.OrdinalIgnoreCase))
                     {
                         // Slow Perlin over time, phase offset per weapon. Deep red to orange.
                         float e = Mathf.PerlinNoise(now * 0.55f, t.phase * 7.3f);
                         baseHue = Color.Lerp(new Color(0.45f, 0.06f, 0.02f), new Color(1f, 0.42f, 0.1f), e);
                         gain = Mathf.Lerp(mn * 0.7f, mx * 0.88f, e);
                     }
-                    else if (mode.Equals("NoiseDrift", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeNoise, StringComparison.OrdinalIgnoreCase))
                     {
                         float n = Mathf.PerlinNoise(now * 0.33f, t.phase * 13.7f);
                         gain = Mathf.Lerp(mn, mx, n);
                     }
-                    else if (mode.Equals("AntiPhase", StringComparison.OrdinalIgnoreCase))
+                    else if (mode.Equals(Plugin.ModeAntiPhase, StringComparison.OrdinalIgnoreCase))
                     {
                         float ph = (now % period) / period;
                         float w = 0.5f - 0.5f * Mathf.Cos(Mathf.PI * 2f * ph);
@@ -408,11 +408,11 @@ namespace EmissiveFX
             _frameUseFixed = false;
             _frameFixed = Color.white;
 
-            if (mode.Equals("Solid", StringComparison.OrdinalIgnoreCase))
+            if (mode.Equals(Plugin.ModeSolid, StringComparison.OrdinalIgnoreCase))
             {
                 _frameGain = mx;
             }
-            else if (mode.Equals("Heartbeat", StringComparison.OrdinalIgnoreCase))
+            else if (mode.Equals(Plugin.ModeHeartbeat, StringComparison.OrdinalIgnoreCase))
             {
                 // Fatigue drives the rate: a tired body beats faster.
                 float rate = Mathf.Lerp(55f, 185f, _tiredness);
@@ -439,7 +439,7 @@ namespace EmissiveFX
                 float beat = Thump(lubW, p) + 0.62f * Thump(dupW, p - dupOffset);
                 _frameGain = Mathf.Lerp(mn, mx, Mathf.Clamp01(beat));
             }
-            else if (mode.Equals("Alarm", StringComparison.OrdinalIgnoreCase))
+            else if (mode.Equals(Plugin.ModeAlarm, StringComparison.OrdinalIgnoreCase))
             {
                 float flash = period * 0.35f;   // each flash well under a second, then a silent beat
                 // A fast rise over the first 5 % of the flash, hold to 30 %, fall to zero by 55 %,
@@ -450,7 +450,7 @@ namespace EmissiveFX
                     : Mathf.Clamp01(1f - (cycle - 0.3f) / 0.25f);
                 _frameGain = Mathf.Lerp(mn, mx, w);
             }
-            else if (mode.Equals("Flicker", StringComparison.OrdinalIgnoreCase))
+            else if (mode.Equals(Plugin.ModeFlicker, StringComparison.OrdinalIgnoreCase))
             {
                 // A coin flip between near-off and full, re-drawn on a fixed time grid.
                 int cell = (int)Mathf.Floor(now / 0.09f);   // 90 ms = 5-6 frames at 60, 10-11 at 120
@@ -462,7 +462,7 @@ namespace EmissiveFX
                 _flicker = Mathf.Lerp(_flicker, target, 1f - Mathf.Exp(-Time.deltaTime * 22f));
                 _frameGain = Mathf.Lerp(mn, mx, Mathf.Clamp01(_flicker));
             }
-            else if (mode.Equals("Charge", StringComparison.OrdinalIgnoreCase))
+            else if (mode.Equals(Plugin.ModeCharge, StringComparison.OrdinalIgnoreCase))
             {
                 float charge = period * 0.8f;
                 // A sawtooth: the gain ramps from min to max over 0.8 periods, then drops straight
@@ -470,7 +470,7 @@ namespace EmissiveFX
                 float cycle = (now % charge) / charge;
                 _frameGain = Mathf.Lerp(mn, mx, cycle);
             }
-            else if (mode.Equals("Hue", StringComparison.OrdinalIgnoreCase))
+            else if (mode.Equals(Plugin.ModeHue, StringComparison.OrdinalIgnoreCase))
             {
                 float hue = (now * 0.12f) % 1f;
                 _frameUseFixed = true;

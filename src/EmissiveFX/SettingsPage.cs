@@ -143,10 +143,10 @@ namespace EmissiveFX
             AddHeader(page, window, items, "扫描");
             AddToggle(page, window, items, "关闭扫描",
                 "完全关闭扫描，彻底避免扫描带来的卡顿。\n效果仍会显示，但不再自动更新。",
-                () => IsScanMode("Off"), v => SetScanMode(v ? "Off" : "Test"));
+                () => IsScanMode(Plugin.ScanOff), v => SetScanMode(v ? Plugin.ScanOff : Plugin.ScanTest));
             AddToggle(page, window, items, "效果尝试扫描",
                 "持续扫描，响应最快。\n★ 会占用帧率，可能有卡顿风险。",
-                () => IsScanMode("Test"), v => { if (IsScanMode("Off")) return; SetScanMode(v ? "Test" : "Confirmed"); });
+                () => IsScanMode(Plugin.ScanTest), v => { if (IsScanMode(Plugin.ScanOff)) return; SetScanMode(v ? Plugin.ScanTest : Plugin.ScanConfirmed); });
             AddToggle(page, window, items, "手动确认扫描",
                 "选好效果后点一下，执行一次完整扫描并固定下来。\n★ 此后不再自动扫描；扫描完成后开关自动弹回。",
                 () => Plugin.ManualScanPending, v =>
@@ -154,38 +154,38 @@ namespace EmissiveFX
                     // Only the turn-on press acts. The row's state comes from ManualScanPending,
                     // so it keeps reading as on until that flag is cleared.
                     if (!v) return;
-                    if (IsScanMode("Off")) return;
+                    if (IsScanMode(Plugin.ScanOff)) return;
                     // The mode is set to Confirmed before raising the pending and NeedScan flags,
                     // so the requested scan runs under the confirmed mode.
-                    Plugin.CfgScanMode.Value = "Confirmed";
+                    Plugin.CfgScanMode.Value = Plugin.ScanConfirmed;
                     Plugin.ManualScanPending = true;
                     Plugin.NeedScan = true;
                 });
 
             AddHeader(page, window, items, "基础");
-            AddEffect(page, window, items, "常亮", "Solid");
-            AddEffect(page, window, items, "呼吸", "Breathing");
-            AddEffect(page, window, items, "警报", "Alarm");
-            AddEffect(page, window, items, "故障闪烁", "Flicker");
-            AddEffect(page, window, items, "充能", "Charge");
-            AddEffect(page, window, items, "色相流动", "Hue");
+            AddEffect(page, window, items, "常亮", Plugin.ModeSolid);
+            AddEffect(page, window, items, "呼吸", Plugin.ModeBreathing);
+            AddEffect(page, window, items, "警报", Plugin.ModeAlarm);
+            AddEffect(page, window, items, "故障闪烁", Plugin.ModeFlicker);
+            AddEffect(page, window, items, "充能", Plugin.ModeCharge);
+            AddEffect(page, window, items, "色相流动", Plugin.ModeHue);
             AddHeader(page, window, items, "逐部件");
-            AddEffect(page, window, items, "星空闪烁", "Twinkle");
-            AddEffect(page, window, items, "随机火花", "Sparks");
-            AddEffect(page, window, items, "噪声流动", "NoiseDrift");
-            AddEffect(page, window, items, "反相呼吸", "AntiPhase");
+            AddEffect(page, window, items, "星空闪烁", Plugin.ModeTwinkle);
+            AddEffect(page, window, items, "随机火花", Plugin.ModeSparks);
+            AddEffect(page, window, items, "噪声流动", Plugin.ModeNoise);
+            AddEffect(page, window, items, "反相呼吸", Plugin.ModeAntiPhase);
             AddHeader(page, window, items, "位置");
-            AddEffect(page, window, items, "流光扫描", "Sweep");
-            AddEffect(page, window, items, "逐段轮转", "Chase");
-            AddEffect(page, window, items, "前后渐变", "Gradient");
-            AddEffect(page, window, items, "彩虹分布", "Rainbow");
+            AddEffect(page, window, items, "流光扫描", Plugin.ModeSweep);
+            AddEffect(page, window, items, "逐段轮转", Plugin.ModeChase);
+            AddEffect(page, window, items, "前后渐变", Plugin.ModeGradient);
+            AddEffect(page, window, items, "彩虹分布", Plugin.ModeRainbow);
             AddHeader(page, window, items, "颜色");
-            AddEffect(page, window, items, "炽热", "Heat");
-            AddEffect(page, window, items, "冷焰", "ColdFire");
-            AddEffect(page, window, items, "余烬", "Ember");
+            AddEffect(page, window, items, "炽热", Plugin.ModeHeat);
+            AddEffect(page, window, items, "冷焰", Plugin.ModeCold);
+            AddEffect(page, window, items, "余烬", Plugin.ModeEmber);
             AddHeader(page, window, items, "状态");
-            AddEffect(page, window, items, "心跳", "Heartbeat");
-            AddEffect(page, window, items, "低血量警示", "LowHealth");
+            AddEffect(page, window, items, "心跳", Plugin.ModeHeartbeat);
+            AddEffect(page, window, items, "低血量警示", Plugin.ModeLowHealth);
 
             // Rows are laid out once, in the order they were added, using 5 as the spacing
             // argument.
