@@ -165,7 +165,7 @@ namespace EmissiveFX
                 // The full scene scan is the expensive part, so it never runs from a short loop; 300 s is a safety net
                 // (streamed maps can bring renderers in late).
                 bool needPeriodic = Time.time - _lastScanTime > 300f;
-                bool confirmedGear = Plugin.CfgScanMode.Value != null &&
+                bool modeConfirmed = Plugin.CfgScanMode.Value != null &&
                                      Plugin.CfgScanMode.Value.Equals(Plugin.ScanConfirmed, StringComparison.OrdinalIgnoreCase);
                 bool modeOff = Plugin.CfgScanMode.Value != null &&
                                Plugin.CfgScanMode.Value.Equals(Plugin.ScanOff, StringComparison.OrdinalIgnoreCase);
@@ -190,7 +190,7 @@ namespace EmissiveFX
                     doScan = false;
                     _needScan = false;
                 }
-                else if (confirmedGear)
+                else if (modeConfirmed)
                 {
                     // Confirmed mode scans once at start, on request, or every 30 minutes, never
                     // for the empty-list or 300 s reasons.
@@ -508,8 +508,8 @@ namespace EmissiveFX
                     if (_cachedInv == null) return;
                     // The damage component is looked up from the inventory's parents; it stays
                     // null until an inventory is cached.
-                    var stamTf = _cachedInv.gameObject.GetComponentInParent(Il2CppType.Of<Dam_SyncedDamageBase>());
-                    if (stamTf != null) _playerDmg = stamTf.TryCast<Dam_SyncedDamageBase>();
+                    var damage = _cachedInv.gameObject.GetComponentInParent(Il2CppType.Of<Dam_SyncedDamageBase>());
+                    if (damage != null) _playerDmg = damage.TryCast<Dam_SyncedDamageBase>();
                 }
                 // The stamina component normally shares the player's object tree with the inventory; the parent walk finds
                 // it. One read costs nothing, so it rides the existing 0.5 s cadence.
@@ -517,9 +517,9 @@ namespace EmissiveFX
                 {
                     try
                     {
-                        var stamTf = _cachedInv.gameObject.GetComponentInParent(
+                        var stamina = _cachedInv.gameObject.GetComponentInParent(
                             Il2CppType.Of<PlayerStamina>());
-                        if (stamTf != null) _playerStamina = stamTf.TryCast<PlayerStamina>();
+                        if (stamina != null) _playerStamina = stamina.TryCast<PlayerStamina>();
                     }
                     catch { }
                 }
@@ -800,32 +800,32 @@ namespace EmissiveFX
         {
             try
             {
-                var inv = UnityEngine.Object.FindObjectsOfType(t);
-                if (inv != null)
+                var objs = UnityEngine.Object.FindObjectsOfType(t);
+                if (objs != null)
                 {
-                    for (int i = 0; i < inv.Length; i++)
+                    for (int i = 0; i < objs.Length; i++)
                     {
-                        var c = inv[i];
+                        var c = objs[i];
                         if (c == null) continue;
                         // The first local inventory wins; FindObjectsOfType sees only active
                         // objects, so inactive ones are tried after.
-                        PlayerInventoryLocal best = c.TryCast<PlayerInventoryLocal>();
-                        if (best != null) return best;
+                        PlayerInventoryLocal local = c.TryCast<PlayerInventoryLocal>();
+                        if (local != null) return local;
                     }
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("FindObjectsOfType(PlayerInventoryLocal): " + e.Message); }
             try
             {
-                var inv = Resources.FindObjectsOfTypeAll(t);
-                if (inv != null)
+                var objs = Resources.FindObjectsOfTypeAll(t);
+                if (objs != null)
                 {
-                    for (int i = 0; i < inv.Length; i++)
+                    for (int i = 0; i < objs.Length; i++)
                     {
-                        var c = inv[i];
+                        var c = objs[i];
                         if (c == null) continue;
-                        PlayerInventoryLocal best = c.TryCast<PlayerInventoryLocal>();
-                        if (best != null) return best;
+                        PlayerInventoryLocal local = c.TryCast<PlayerInventoryLocal>();
+                        if (local != null) return local;
                     }
                 }
             }
@@ -1068,8 +1068,8 @@ namespace EmissiveFX
                         var pbase = go.GetComponentInParent(Il2CppType.Of<PlayerInventoryBase>());
                         if (pbase != null)
                         {
-                            PlayerInventoryBase base_ = pbase.TryCast<PlayerInventoryBase>();
-                            var pinv = base_ != null ? base_.TryCast<PlayerInventoryLocal>() : null;
+                            PlayerInventoryBase invBase = pbase.TryCast<PlayerInventoryBase>();
+                            var pinv = invBase != null ? invBase.TryCast<PlayerInventoryLocal>() : null;
                             if (pinv != null)
                             {
                                 bool wieldAny = false;

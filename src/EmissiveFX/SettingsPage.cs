@@ -245,18 +245,18 @@ namespace EmissiveFX
         // sidebar tab button: label text plus white sprite/text colours for every state
         private static void StyleButton(CellMenu.CM_Item item, string label)
         {
-            TextMeshPro pivot = null;
+            TextMeshPro labelTmp = null;
             // A value of -1 in the log means the button had no m_texts array.
             int texts = -1;
             try
             {
-                pivot = item.GetComponentInChildren<TextMeshPro>(true);
-                if (pivot != null)
+                labelTmp = item.GetComponentInChildren<TextMeshPro>(true);
+                if (labelTmp != null)
                 {
-                    pivot.SetText(label, true);
-                    pivot.color = new Color(1f, 1f, 1f, 1f);
+                    labelTmp.SetText(label, true);
+                    labelTmp.color = new Color(1f, 1f, 1f, 1f);
                     _button = item;
-                    _buttonTmp = pivot;
+                    _buttonTmp = labelTmp;
                 }
                 else item.SetText(label);
             }
@@ -291,15 +291,15 @@ namespace EmissiveFX
 
             if (Plugin.Log != null)
             {
-                string pname = "?"; bool pactive = false; string ptext = "?";
-                if (pivot != null)
+                string tmpName = "?"; bool tmpActive = false; string tmpText = "?";
+                if (labelTmp != null)
                 {
-                    try { pname = pivot.gameObject.name; } catch { }
-                    try { pactive = pivot.gameObject.activeInHierarchy; } catch { }
-                    try { ptext = pivot.text; } catch { }
+                    try { tmpName = labelTmp.gameObject.name; } catch { }
+                    try { tmpActive = labelTmp.gameObject.activeInHierarchy; } catch { }
+                    try { tmpText = labelTmp.text; } catch { }
                 }
                 Plugin.Log.LogInfo(string.Format("[settings] button styled: tmp={0} name='{1}' active={2} textAfter='{3}' m_texts={4} alphaOut={5}",
-                    pivot != null, pname, pactive, ptext, texts, item.m_textAlphaOut));
+                    labelTmp != null, tmpName, tmpActive, tmpText, texts, item.m_textAlphaOut));
             }
         }
 

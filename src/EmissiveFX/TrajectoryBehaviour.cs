@@ -37,7 +37,7 @@ namespace EmissiveFX
 
         private bool _selfTestDone;        // 自检只跑一次，避免反复 spawn
 
-        private long _last1 = long.MinValue, _last2 = long.MinValue;  // 上次读到的两路信号，long.MinValue 表示"未初始化"
+        private long _lastFireSig = long.MinValue, _lastRaySig = long.MinValue;  // 上次读到的两路信号，long.MinValue 表示"未初始化"
         private int _resetFrame = -999;    // 上次 ResetSignals() 的 Time.frameCount，reset 后的几帧跳过检测
         private int _lastWeaponId;         // 上次手持枪的 InstanceID，用于检测换枪
 
@@ -185,31 +185,31 @@ namespace EmissiveFX
                 if (UnityEngine.Time.frameCount - _resetFrame < 3) return;
 
                 // 两路信号检测
-                long s1 = ReadSignalLastFire(bw);          // m_lastFireTime
-                long s2 = ReadSignalRayData();             // Weapon.s_weaponRayData.fireAtPos 哈希
+                long fireSig = ReadSignalLastFire(bw);          // m_lastFireTime
+                long raySig = ReadSignalRayData();             // Weapon.s_weaponRayData.fireAtPos 哈希
 
                 bool changed = false;
                 // When both buffers are unset, this read only primes them. A value that differs
                 // from the unset marker must not count as a shot.
-                bool wasUninit = (_last1 == long.MinValue && _last2 == long.MinValue);
+                bool wasUninit = (_lastFireSig == long.MinValue && _lastRaySig == long.MinValue);
                 bool anyValid = false;                     // 至少一路信号相对上次发生了变化
                 // A negative reading means the signal was unreadable and is ignored. A change is
                 // only counted against a value that was primed earlier.
-                if (s1 >= 0 && _last1 != long.MinValue) { if (s1 != _last1) anyValid = true; }
-                if (s2 >= 0 && _last2 != long.MinValue) { if (s2 != _last2) anyValid = true; }
+                if (fireSig >= 0 && _lastFireSig != long.MinValue) { if (fireSig != _lastFireSig) anyValid = true; }
+                if (raySig >= 0 && _lastRaySig != long.MinValue) { if (raySig != _lastRaySig) anyValid = true; }
                 if (anyValid) changed = true;
 
                 // 信号日志
                 if (TrajectoryCfg.LogDebug != null && TrajectoryCfg.LogDebug.Value && (now >= _sigLogNext || changed))
                 {
                     _sigLogNext = now + 0.5f;
-                    try { Plugin.Log.LogInfo("[trajectory] s1=" + s1 + " (last=" + _last1 + ")  s2=" + s2 + " (last=" + _last2 + ")  fired=" + changed); }
+                    try { Plugin.Log.LogInfo("[trajectory] s1=" + fireSig + " (last=" + _lastFireSig + ")  s2=" + raySig + " (last=" + _lastRaySig + ")  fired=" + changed); }
                     catch { }
                 }
 
                 // 更新信号缓冲
-                if (s1 >= 0) _last1 = s1;
-                if (s2 >= 0) _last2 = s2;
+                if (fireSig >= 0) _lastFireSig = fireSig;
+                if (raySig >= 0) _lastRaySig = raySig;
 
                 if (wasUninit) return;                             // 刚 (重) 初始化，不 spawn
                 if (!changed) return;                              // 没开火
@@ -256,8 +256,8 @@ namespace EmissiveFX
                 Vector3 end = origin + dir * 10f;
                 try
                 {
-                    RaycastHit hh;
-                    if (Physics.Raycast(origin, dir, out hh, 100f)) end = hh.point;
+                    RaycastHit hit;
+                    if (Physics.Raycast(origin, dir, out hit, 100f)) end = hit.point;
                 }
                 catch (Exception e) { Plugin.Log.LogError("[trajectory] selftest raycast: " + e.Message); }
                 try { Plugin.Log.LogInfo("[trajectory] selftest firing: origin=(" + origin.x.ToString("F2") + "," + origin.y.ToString("F2") + "," + origin.z.ToString("F2") + ") dir=(" + dir.x.ToString("F2") + "," + dir.y.ToString("F2") + "," + dir.z.ToString("F2") + ") end=(" + end.x.ToString("F2") + "," + end.y.ToString("F2") + "," + end.z.ToString("F2") + ")"); } catch { }
@@ -302,9 +302,9 @@ namespace EmissiveFX
                 // 逐行扫描：取第一个以 Color 开头、值为 #xxxxxx 的行
                 string[] lines = System.IO.File.ReadAllLines(path);
                 string newHex = null;
-                foreach (string raw2 in lines)
+                foreach (string rawLine in lines)
                 {
-                    string line = raw2.Trim();
+                    string line = rawLine.Trim();
                     // Lines starting with # are config comments and are skipped before key
                     // matching.
                     if (line.StartsWith("#") || line.Length == 0) continue;
@@ -344,16 +344,16 @@ namespace EmissiveFX
             try
             {
                 if (!SettingsPage.IsColorPanelOpen) return;   // 面板没开，不处理
-                float dy = 0f, dz = 0f;
-                if (Input.GetKeyDown(KeyCode.LeftArrow))  dy = -20f;
+                float dx = 0f, dy = 0f;
+                if (Input.GetKeyDown(KeyCode.LeftArrow))  dx = -20f;
                 // Right overrides Left, and Down overrides Up, when both are pressed in the same
                 // frame.
-                if (Input.GetKeyDown(KeyCode.RightArrow)) dy =  20f;
-                if (Input.GetKeyDown(KeyCode.UpArrow))    dz =  20f;
-                if (Input.GetKeyDown(KeyCode.DownArrow))  dz = -20f;
-                if (dy != 0f || dz != 0f)
+                if (Input.GetKeyDown(KeyCode.RightArrow)) dx =  20f;
+                if (Input.GetKeyDown(KeyCode.UpArrow))    dy =  20f;
+                if (Input.GetKeyDown(KeyCode.DownArrow))  dy = -20f;
+                if (dx != 0f || dy != 0f)
                 {
-                    SettingsPage.NudgePanel(dy, dz);       // 调 SettingsPage 的静态 helper 移动面板
+                    SettingsPage.NudgePanel(dx, dy);       // 调 SettingsPage 的静态 helper 移动面板
                 }
             }
             catch { }
@@ -492,8 +492,8 @@ namespace EmissiveFX
                 Vector3 end = origin + dir * maxDist;
                 try
                 {
-                    RaycastHit hh;
-                    if (Physics.Raycast(origin, dir, out hh, maxDist)) end = hh.point;
+                    RaycastHit hit;
+                    if (Physics.Raycast(origin, dir, out hit, maxDist)) end = hit.point;
                 }
                 catch { }
                 CreateLine(origin, end);
@@ -579,18 +579,18 @@ namespace EmissiveFX
         }
 
         // 重置开火信号缓冲（空手、非枪械、换枪时调用）
-        // _last1/_last2 = long.MinValue 后，下一次读取只做初始化，不会画线
+        // _lastFireSig/_lastRaySig = long.MinValue 后，下一次读取只做初始化，不会画线
         private void ResetSignals()
         {
             // long.MinValue is the "unset" marker that the change test in Update checks for.
-            _last1 = long.MinValue;
-            _last2 = long.MinValue;
+            _lastFireSig = long.MinValue;
+            _lastRaySig = long.MinValue;
             _resetFrame = UnityEngine.Time.frameCount;
         }
 
         // 两路信号：
-        // s1 = BulletWeapon.m_lastFireTime（毫秒）
-        // s2 = Weapon.s_weaponRayData.fireAtPos 哈希
+        // s1（fireSig）= BulletWeapon.m_lastFireTime（毫秒）
+        // s2（raySig）= Weapon.s_weaponRayData.fireAtPos 哈希
         private long ReadSignalLastFire(Gear.BulletWeapon bw)
         {
             // Fire time is taken in milliseconds, so 12.3456 s becomes 12345. Two shots within the
@@ -655,8 +655,8 @@ namespace EmissiveFX
                 Vector3 end = origin + dir * maxDist;
                 try
                 {
-                    RaycastHit hh;
-                    if (Physics.Raycast(origin, dir, out hh, maxDist)) end = hh.point;
+                    RaycastHit hit;
+                    if (Physics.Raycast(origin, dir, out hit, maxDist)) end = hit.point;
                 }
                 catch { }
                 CreateLine(origin, end);
@@ -698,13 +698,13 @@ namespace EmissiveFX
         private void CreateLine(Vector3 origin, Vector3 hitPos)
         {
             float life = 1.5f, width = 0.02f;
-            float wmul = 1.0f, wendmul = 0.35f;
+            float startMul = 1.0f, endMul = 0.35f;
             // Config values are clamped: lifetime to 0.1–10 s, width to 0.001–1, and the width
             // multipliers to at least 0.01. A read failure keeps the defaults.
             try { life = Mathf.Clamp(TrajectoryCfg.Lifetime.Value, 0.1f, 10f); } catch { }
             try { width = Mathf.Clamp(TrajectoryCfg.Width.Value, 0.001f, 1f); } catch { }
-            try { wmul = Mathf.Max(0.01f, TrajectoryCfg.StartWidthMul.Value); } catch { }
-            try { wendmul = Mathf.Max(0.01f, TrajectoryCfg.EndWidthMul.Value); } catch { }
+            try { startMul = Mathf.Max(0.01f, TrajectoryCfg.StartWidthMul.Value); } catch { }
+            try { endMul = Mathf.Max(0.01f, TrajectoryCfg.EndWidthMul.Value); } catch { }
             Color col = TrajectoryCfg.ParseColor();
 
             GameObject go = new GameObject("EmissiveFX_Trail");
@@ -730,8 +730,8 @@ namespace EmissiveFX
             lr.positionCount = 2;
             lr.SetPosition(0, origin);
             lr.SetPosition(1, hitPos);
-            lr.startWidth = width * wmul;
-            lr.endWidth = width * wendmul;
+            lr.startWidth = width * startMul;
+            lr.endWidth = width * endMul;
             lr.useWorldSpace = true;
             lr.numCapVertices = 2;           // 两端圆头
             lr.alignment = LineAlignment.View;
