@@ -236,7 +236,7 @@ namespace EmissiveFX
                 if (cur != PageLabel)
                 {
                     _buttonTmp.SetText(PageLabel, true);
-                    _buttonTmp.color = new Color(1f, 1f, 1f, 1f);
+                    _buttonTmp.color = Color.white;
                 }
             }
             catch { }
@@ -254,7 +254,7 @@ namespace EmissiveFX
                 if (labelTmp != null)
                 {
                     labelTmp.SetText(label, true);
-                    labelTmp.color = new Color(1f, 1f, 1f, 1f);
+                    labelTmp.color = Color.white;
                     _button = item;
                     _buttonTmp = labelTmp;
                 }
@@ -264,8 +264,7 @@ namespace EmissiveFX
             // white for original / out / over states, keeping each state's alpha
             try
             {
-                Color wOrg = new Color(1f, 1f, 1f, 1f);
-                item.m_spriteColorOrg = wOrg;
+                item.m_spriteColorOrg = Color.white;
                 // The colour becomes white while each state's alpha is kept, so hover dimming
                 // still works.
                 item.m_spriteColorOut = new Color(1f, 1f, 1f, item.m_spriteAlphaOut);
@@ -278,7 +277,7 @@ namespace EmissiveFX
                     {
                         // The text colour arrays are indexed by the m_texts count, so they must be
                         // at least that long.
-                        item.m_textColorOrg[ti] = wOrg;
+                        item.m_textColorOrg[ti] = Color.white;
                         item.m_textColorOut[ti] = new Color(1f, 1f, 1f, item.m_textAlphaOut);
                         item.m_textColorOver[ti] = new Color(1f, 1f, 1f, item.m_textAlphaOver);
                     }
@@ -430,12 +429,12 @@ namespace EmissiveFX
                             dd.SetStrings(new Il2CppStringArray(names));
                             // The start index is cast to uint, so a custom colour (-1) starts at 0.
                             dd.SetStartValue((uint)Math.Max(0, TrajColorIndex()));
-                            dd.OnSelectionChanged = (Il2CppSystem.Action<int>)(new Action<int>((idx) =>
+                            dd.OnSelectionChanged = new Action<int>((idx) =>
                             {
                                 // The bounds check ignores selection indices outside the hex list.
                                 try { if (idx >= 0 && idx < hexes.Length) { TrajectoryCfg.ColorHex.Value = hexes[idx]; Plugin.Log.LogInfo("[settings] traj color -> " + hexes[idx]); } }
                                 catch { }
-                            }));
+                            });
                             Plugin.Log.LogInfo("[settings] color dropdown added (" + names.Length + " colors)");
                         }
                     }
@@ -605,11 +604,11 @@ namespace EmissiveFX
                 catch (Exception e) { Plugin.Log.LogWarning("[dd2] force text: " + e.Message); }
                 try
                 {
-                    dd.OnSelectionChanged = (Il2CppSystem.Action<int>)(new Action<int>((i) =>
+                    dd.OnSelectionChanged = new Action<int>((i) =>
                     {
                         try { if (i >= 0 && i < hexes.Length) { TrajectoryCfg.ColorHex.Value = hexes[i]; Plugin.Log.LogInfo("[dd2] selected -> " + hexes[i]); } }
                         catch { }
-                    }));
+                    });
                     Plugin.Log.LogInfo("[dd2] OnSelectionChanged ok");
                 }
                 catch (Exception e) { Plugin.Log.LogError("[dd2] OnSelectionChanged: " + e.Message); }
@@ -617,11 +616,11 @@ namespace EmissiveFX
                 try
                 {
                     // custom popup instead of the stock dropdown list
-                    WireClick(si, new Action<int>(_ =>
+                    WireClick(si, _ =>
                     {
                         if (_colorPopupItems.Count > 0) { CloseColorPopup(); Plugin.Log.LogInfo("[cp] closed by click"); return; }
                         ShowColorPopup(wrapper, dd.m_currentValue, names, hexes);
-                    }));
+                    });
                     Plugin.Log.LogInfo("[dd2] WireClick ok (custom popup)");
 
                     // one-shot wrapper scan + structure dump (runs once at Setup)
@@ -685,7 +684,7 @@ namespace EmissiveFX
                     // A one-element array lets both closures below share and change the same open
                     // flag.
                     bool[] popupState = new bool[1];
-                    WireClick(si, new Action<int>(_ =>
+                    WireClick(si, _ =>
                     {
                         if (popupState[0])
                         {
@@ -714,7 +713,7 @@ namespace EmissiveFX
                             catch (Exception e) { Plugin.Log.LogError("[dd2] OnBtnPress: " + e.Message); }
                         }
                         else popupState[0] = true;
-                    }));
+                    });
                     Plugin.Log.LogInfo("[dd2] WireClick ok");
 
                     // wrap selection so the popup closes itself after a pick
@@ -723,7 +722,7 @@ namespace EmissiveFX
                         // The previous selection handler is kept and called first. This handler
                         // then writes the colour, updates the text and closes the list.
                         var prev = dd.OnSelectionChanged;
-                        dd.OnSelectionChanged = (Il2CppSystem.Action<int>)(new Action<int>((i) =>
+                        dd.OnSelectionChanged = new Action<int>((i) =>
                         {
                             try { if (prev != null) prev.Invoke(i); } catch { }
                             try
@@ -735,7 +734,7 @@ namespace EmissiveFX
                             try { dd.SetPopupVisible(false); } catch { }
                             popupState[0] = false;
                             Plugin.Log.LogInfo("[dd2] selected -> " + (i >= 0 && i < hexes.Length ? hexes[i] : "?") + " (popup closed)");
-                        }));
+                        });
                         Plugin.Log.LogInfo("[dd2] OnSelectionChanged wrapped (auto-close)");
                     }
                     catch (Exception e) { Plugin.Log.LogError("[dd2] wrap selection: " + e.Message); }
@@ -956,7 +955,7 @@ namespace EmissiveFX
                 // The row shows the stored colour as soon as it is built.
                 UpdateHexDisplay();
                 // click the hex row -> enter edit mode
-                WireClick(si, new Action<int>(_ => { StartHexEdit(); }));
+                WireClick(si, _ => { StartHexEdit(); });
                 Plugin.Log.LogInfo("[settings] color hex input ready (self-captured keyboard)");
 
                 if (!string.IsNullOrEmpty(tooltip))
@@ -1175,7 +1174,7 @@ namespace EmissiveFX
                     HideRowInputWidget(back);
                     // The back row's own action is empty. The panel closes because WireClick
                     // always calls CloseColorPopup first.
-                    WireClick(back, new Action<int>(_ => { }));
+                    WireClick(back, _ => { });
                 }
             }
             catch (Exception e) { Plugin.Log.LogWarning("[l3] back row: " + e.Message); }
@@ -1202,7 +1201,7 @@ namespace EmissiveFX
                     // This copies the loop index so each click handler keeps its own preset. The
                     // C# for-loop variable is shared across iterations.
                     int idx = i;
-                    WireClick(row, new Action<int>(_ =>
+                    WireClick(row, _ =>
                     {
                         try
                         {
@@ -1214,7 +1213,7 @@ namespace EmissiveFX
                             Plugin.Log.LogInfo("[l3] picked -> " + hexes[idx]);
                         }
                         catch (Exception e) { Plugin.Log.LogError("[l3] pick: " + e.Message); }
-                    }));
+                    });
                 }
                 catch (Exception e) { Plugin.Log.LogWarning("[l3] row " + i + ": " + e.Message); }
             }
@@ -1348,13 +1347,13 @@ namespace EmissiveFX
                         // The index is copied per iteration, as in BuildColorSubmenu, so each row
                         // writes its own hex.
                         int idx = i;
-                        WireClick(cm, new Action<int>(_ =>
+                        WireClick(cm, _ =>
                         {
                             try { TrajectoryCfg.ColorHex.Value = hexes[idx]; if (rowValue != null) rowValue.text = names[idx] + "  " + hexes[idx]; Plugin.Log.LogInfo("[cp] picked -> " + hexes[idx]); }
                             catch (Exception e) { Plugin.Log.LogError("[cp] pick: " + e.Message); }
                             // The popup closes after every pick, even one whose write threw.
                             CloseColorPopup();
-                        }));
+                        });
                         // Rows are tracked in _colorPopupItems. A non-empty list is what V2's
                         // click handler reads as "popup open".
                         _colorPopupItems.Add(item);
@@ -1404,7 +1403,6 @@ namespace EmissiveFX
                     if (tog != null) UnityEngine.Object.Destroy(tog);
                 }
                 catch { }
-                lab = null;
                 try
                 {
                     var widget = UnityEngine.Object.Instantiate<GameObject>(si.m_toggleInputPrefab, si.m_inputAlign, false);
@@ -1733,7 +1731,7 @@ namespace EmissiveFX
                     try { si.TooltipInfo = new CellMenu.TooltipInfo { PositionType = CellMenu.TooltipPositionType.Overlap, TooltipHeader = label, TooltipText = tooltip, UseTooptip = true }; }
                     catch { }
                 }
-                WireClick(si, new Action<int>(_ => { OpenColorSubmenu(page); }));
+                WireClick(si, _ => { OpenColorSubmenu(page); });
                 Plugin.Log.LogInfo("[dd3] row ready (click opens level-3 submenu)");
             }
             catch (Exception e) { Plugin.Log.LogError("[dd3] AddColorDropdownV3: " + e); }

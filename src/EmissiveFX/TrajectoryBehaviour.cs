@@ -99,8 +99,7 @@ namespace EmissiveFX
                 PollColorInput();                            // 若插件面板色码框有新输入，更新配置
                 CheckPanelNudge();                           // 方向键：色码面板打开时移动面板
                 SettingsPage.HexEditTick();
-                float now0 = UnityEngine.Time.time;
-                TickTrails(now0);
+                TickTrails(UnityEngine.Time.time);
                 CheckSelfTest();                             // 一次性：启动后 N 秒自动画一根测试线
                 CheckTestKey();                              // "测试"热键：手动按则立刻画一根线
                 CheckColorKey();                             // "换色"热键：循环预设色
@@ -188,16 +187,14 @@ namespace EmissiveFX
                 long fireSig = ReadSignalLastFire(bw);          // m_lastFireTime
                 long raySig = ReadSignalRayData();             // Weapon.s_weaponRayData.fireAtPos 哈希
 
-                bool changed = false;
+                bool changed = false;                      // 至少一路信号相对上次发生了变化
                 // When both buffers are unset, this read only primes them. A value that differs
                 // from the unset marker must not count as a shot.
                 bool wasUninit = (_lastFireSig == long.MinValue && _lastRaySig == long.MinValue);
-                bool anyValid = false;                     // 至少一路信号相对上次发生了变化
                 // A negative reading means the signal was unreadable and is ignored. A change is
                 // only counted against a value that was primed earlier.
-                if (fireSig >= 0 && _lastFireSig != long.MinValue) { if (fireSig != _lastFireSig) anyValid = true; }
-                if (raySig >= 0 && _lastRaySig != long.MinValue) { if (raySig != _lastRaySig) anyValid = true; }
-                if (anyValid) changed = true;
+                if (fireSig >= 0 && _lastFireSig != long.MinValue) { if (fireSig != _lastFireSig) changed = true; }
+                if (raySig >= 0 && _lastRaySig != long.MinValue) { if (raySig != _lastRaySig) changed = true; }
 
                 // 信号日志
                 if (TrajectoryCfg.LogDebug != null && TrajectoryCfg.LogDebug.Value && (now >= _sigLogNext || changed))
@@ -674,9 +671,9 @@ namespace EmissiveFX
             origin = Vector3.zero; dir = Vector3.forward;
             try
             {
-                // The cast to Weapon reaches m_muzzleFlash. If that field or its transform is
-                // unavailable, the gun's own transform is used instead.
-                EX_SpriteMuzzleFlash mf = ((Weapon)bw).m_muzzleFlash;
+                // If m_muzzleFlash or its transform is unavailable, the gun's own transform is
+                // used instead.
+                EX_SpriteMuzzleFlash mf = bw.m_muzzleFlash;
                 if (mf != null)
                 {
                     Transform t = mf.transform;
@@ -686,7 +683,7 @@ namespace EmissiveFX
             catch { }
             try
             {
-                Transform t = ((Component)bw).transform;
+                Transform t = bw.transform;
                 if (t != null) { origin = t.position; dir = t.forward; return true; }
             }
             catch { }
