@@ -477,7 +477,7 @@ namespace EmissiveFX
                 _frameFixed = Color.HSVToRGB(hue, 0.75f, 1f);
                 _frameGain = Mathf.Lerp(mn, mx, 0.5f + 0.5f * Mathf.Sin(now));
             }
-            else // Pulse
+            else // Breathing, and any unknown effect
             {
                 {
                     float phase = (now % period) / period;

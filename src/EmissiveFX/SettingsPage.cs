@@ -109,7 +109,7 @@ namespace EmissiveFX
             catch (Exception e) { Plugin.Log.LogError("[settings] window setup failed: " + e); }
         }
 
-        // iteration visuals: each effect as its own toggle (radio emulation).
+        // each effect as its own toggle (radio emulation).
 
         private static void Populate(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window)
         {
@@ -133,7 +133,7 @@ namespace EmissiveFX
             AddToggle(page, window, items, "弹轨特效",
                 "开火时从枪口到命中点画一条细的发光能量束，约 1.5 秒淡出。\n颜色用下面两行选；时长 / 宽度在配置文件的 [Trajectory] 段改。",
                 () => TrajectoryCfg.Enabled.Value, v => { TrajectoryCfg.Enabled.Value = v; });
-            AddColorDropdownV3(page, window, items, "弹轨颜色 >", "点开在右侧浮出 14 个预设色，点一下即选中，下一枪生效；再点一次收起。\n★ 想用任意颜色：用下面的「弹轨颜色代码」。");
+            AddColorSubmenuRow(page, window, items, "弹轨颜色 >", "点开在右侧浮出 14 个预设色，点一下即选中，下一枪生效；再点一次收起。\n★ 想用任意颜色：用下面的「弹轨颜色代码」。");
             AddColorInput(page, window, items, "弹轨颜色代码", "点一下进入输入状态，直接键入十六进制（0-9 / A-F）。\n★ Enter 确认，Esc 取消，Backspace 删格；输满 6 位实时预览颜色。");
 
             AddHeader(page, window, items, "总开关");
@@ -469,8 +469,8 @@ namespace EmissiveFX
             catch (Exception e) { Plugin.Log.LogError("[settings] AddColorDropdown: " + e); }
         }
 
-        // v2: full item + string-array dropdown instance with a custom popup.
-        private static void AddColorDropdownV2(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window,
+        // full item + string-array dropdown instance with a custom popup.
+        private static void AddColorPopupDropdown(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window,
             Il2CppSystem.Collections.Generic.List<CellMenu.iScrollWindowContent> items, string label, string tooltip)
         {
             try
@@ -864,7 +864,7 @@ namespace EmissiveFX
                     catch { }
                 }
             }
-            catch (Exception e) { Plugin.Log.LogError("[dd2] AddColorDropdownV2: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("[dd2] AddColorPopupDropdown: " + e); }
         }
 
         // hex-code colour input: keys are polled directly in HexEditTick,
@@ -1313,8 +1313,8 @@ namespace EmissiveFX
                         // register the row with its scroll window so it receives clicks
                         try
                         {
-                            // The page window stored by V2 is preferred. The nearest parent scroll
-                            // window is used only when none was stored.
+                            // The page window stored by AddColorPopupDropdown is preferred. The
+                            // nearest parent scroll window is used only when none was stored.
                             var win = _pageWindow;
                             if (win == null)
                             {
@@ -1354,8 +1354,8 @@ namespace EmissiveFX
                             // The popup closes after every pick, even one whose write threw.
                             CloseColorPopup();
                         });
-                        // Rows are tracked in _colorPopupItems. A non-empty list is what V2's
-                        // click handler reads as "popup open".
+                        // Rows are tracked in _colorPopupItems. A non-empty list is what
+                        // AddColorPopupDropdown's click handler reads as "popup open".
                         _colorPopupItems.Add(item);
                         built++;
                         y -= 46f;
@@ -1684,7 +1684,7 @@ namespace EmissiveFX
         // dropdown row: resting text = current value, neutral colour; one click
         // opens the level-3 colour submenu, a second click closes it; picking
         // writes the hex.
-        private static void AddColorDropdownV3(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window,
+        private static void AddColorSubmenuRow(CellMenu.CM_PageSettings page, CellMenu.CM_ScrollWindow window,
             Il2CppSystem.Collections.Generic.List<CellMenu.iScrollWindowContent> items, string label, string tooltip)
         {
             try
@@ -1734,7 +1734,7 @@ namespace EmissiveFX
                 WireClick(si, _ => { OpenColorSubmenu(page); });
                 Plugin.Log.LogInfo("[dd3] row ready (click opens level-3 submenu)");
             }
-            catch (Exception e) { Plugin.Log.LogError("[dd3] AddColorDropdownV3: " + e); }
+            catch (Exception e) { Plugin.Log.LogError("[dd3] AddColorSubmenuRow: " + e); }
         }
 
         private static void SetDropdownValueText()
